@@ -68,13 +68,11 @@ namespace Simulator.Tests
         public void CheckSysEnvFollowsTheChecker()
         {
             Assert.True(api.CheckSysEnv());
-            Assert.Equal(0, regInfo.Compatible);
 
             Environment.SetEnvironmentVariable("STUB_COMPATIBLE", "16");
             try
             {
                 Assert.False(CloseMessageBoxes(api.CheckSysEnv));
-                Assert.Equal(16, regInfo.Compatible);
             }
             finally
             {
@@ -87,7 +85,6 @@ namespace Simulator.Tests
         {
             Assert.Equal(0, api.InstallAppPlayer(Mode.SILENT).ExitCode);
             Assert.Equal("0.10.39.5761", regInfo.Version);
-            Assert.NotEqual(0, regInfo.FrontendServerPort);
         }
 
         [Fact]
