@@ -41,7 +41,10 @@ namespace Simulator
             String url = urlPrefix + regInfo.FrontendServerPort.ToString() + "/setfrontendsize";
             String pairs = "width=" + size.width.ToString() + "&height=" + size.height.ToString();
 
-            while (!httpUpload(url, pairs));
+            for (int tries = 0; tries < 20 && !httpUpload(url, pairs); tries++)
+            {
+                System.Threading.Thread.Sleep(500);
+            }
         }
     }
 }

@@ -49,8 +49,7 @@ namespace Simulator
                 p.StartInfo.Arguments = cmdParam;
             }
 
-            // A failed start is only reported in a message box, and the unstarted Process is still
-            // returned and waited on below.
+            // A failed start is reported in a message box, and its error is then handed to the caller.
             try
             {
                 p.Start();
@@ -58,6 +57,7 @@ namespace Simulator
             catch
             {
                 MessageBox.Show("RunCmd :can't find the BS command.exe file!!!");
+                throw;
             }
 
             // With PROCESS_BLOCK the caller waits for the child to exit, which lets callers read
@@ -147,7 +147,7 @@ namespace Simulator
 
             // The checker runs to completion before the registry value is read, because the result
             // below is the checker's verdict as stored in the registry.
-            RunCmd(detectorPath, "-s");
+            RunCmd(detectorPath, "-s").Dispose();
 
             // Zero means every requirement is met, -1 means the value is absent, and any other
             // value is a set of bit flags, each of which adds its own line to the message.
@@ -164,6 +164,7 @@ namespace Simulator
             if (result == -1)
             {
                  returnValue += "在注册表中找不到 Compatible 项！\n";
+                 MessageBox.Show(returnValue, "错误", MessageBoxButtons.OK);
                  return false;
             }
             if ((result & 1) != 0)
@@ -378,7 +379,11 @@ namespace Simulator
 
         public void SetVolume(int volume)
         {
-            while (!DoSetVolume(volume));
+            // The service may still be starting, so the call is tried for about ten seconds.
+            for (int tries = 0; tries < 20 && !DoSetVolume(volume); tries++)
+            {
+                System.Threading.Thread.Sleep(500);
+            }
         }
 
         public bool DoSetVolume(int volume)
@@ -466,7 +471,10 @@ namespace Simulator
                 return;
             }
 
-            while (!DoGetFrontendSize());
+            for (int tries = 0; tries < 20 && !DoGetFrontendSize(); tries++)
+            {
+                System.Threading.Thread.Sleep(500);
+            }
         }
 
         private RegistryInfo regInfo;

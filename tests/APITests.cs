@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -43,6 +44,8 @@ namespace Simulator.Tests
 
             player = api.RunCmd("/bin/sleep", "30", Block.PROCESS_NOT_BLOCK);
             Assert.False(player.HasExited);
+
+            Assert.Throws<Win32Exception>(() => CloseMessageBoxes(() => api.RunCmd("/no/such/tool", Block.PROCESS_NOT_BLOCK) != null));
         }
 
         [Fact]
@@ -111,6 +114,7 @@ namespace Simulator.Tests
             player.Kill();
             player.WaitForExit();
             Assert.Equal(-1, api.GetVolume());
+            Assert.True(Task.Run(() => api.SetVolume(1)).Wait(30000));
         }
 
         [Fact]
@@ -125,6 +129,11 @@ namespace Simulator.Tests
             FrontendSize shown = api.FeSize;
             Assert.Equal(800, shown.width);
             Assert.Equal(600, shown.height);
+
+            player.Kill();
+            player.WaitForExit();
+            Assert.True(Task.Run(() => api.FeSize = size).Wait(30000));
+            Assert.True(Task.Run(() => api.FeSize).Wait(30000));
         }
 
         [Fact]
