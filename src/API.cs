@@ -257,11 +257,9 @@ namespace Simulator
             p = RunCmd(deployTool, cmdParam);
 
             // Because RunCmd blocks here, the installer has exited and ExitCode can be read.
-            String exitCode = p.ExitCode.ToString();
-
-            if (!exitCode.Equals("0"))
+            if (p.ExitCode != 0)
             {
-                MessageBox.Show("Install return failed!!!, ExitCode:  " + exitCode,
+                MessageBox.Show("Install return failed!!!, ExitCode:  " + p.ExitCode,
                     "Install", MessageBoxButtons.OK);
             }
 
@@ -314,8 +312,7 @@ namespace Simulator
                 p = RunCmd(uninstallTool);
             }
 
-            String exitCode = p.ExitCode.ToString();
-            if (exitCode.Equals("0"))
+            if (p.ExitCode == 0)
             {
                 Console.WriteLine("AppPlayer 卸载成功!");
             }
