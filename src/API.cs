@@ -159,58 +159,58 @@ namespace Simulator
             }
 
             // Messages build up so that several failed checks are shown together in one box.
-            string returnValue ="";
+            string message ="";
 
             if (result == -1)
             {
-                 returnValue += "在注册表中找不到 Compatible 项！\n";
-                 MessageBox.Show(returnValue, "错误", MessageBoxButtons.OK);
+                 message += "在注册表中找不到 Compatible 项！\n";
+                 MessageBox.Show(message, "错误", MessageBoxButtons.OK);
                  return false;
             }
             if ((result & 1) != 0)
             {
-                returnValue += "该模拟器SDK不支持 Window XP 64\u00ADbit 系统！\n";
+                message += "该模拟器SDK不支持 Window XP 64\u00ADbit 系统！\n";
             }
             if ((result & 2) != 0)
             {
-                returnValue += "Window XP 系统需要安装 SP3 补丁包，并重新安装模拟器！\n";
+                message += "Window XP 系统需要安装 SP3 补丁包，并重新安装模拟器！\n";
             }
             if ((result & 4) != 0)
             {
-                returnValue += "Vista 系统需要安装 SP2 补丁包，并重新安装模拟器！\n";
+                message += "Vista 系统需要安装 SP2 补丁包，并重新安装模拟器！\n";
             }
             if ((result & 8) != 0)
             {
-                returnValue += "请先准备 2G 可用硬盘，并重新安装模拟器！\n";
+                message += "请先准备 2G 可用硬盘，并重新安装模拟器！\n";
             }
             if ((result & 16) != 0)
             {
-                returnValue += "请先准备 2G 可用内存，并重新安装模拟器！\n";
+                message += "请先准备 2G 可用内存，并重新安装模拟器！\n";
             }
             /************************************************************************/
             /* The video driver should be updated                                   */
             /************************************************************************/
             if ((result & 32) != 0)
             {
-                returnValue += "请先更新显卡驱动，然后重新安装模拟器！\n";
+                message += "请先更新显卡驱动，然后重新安装模拟器！\n";
             }
             if ((result & 64) != 0)
             {
-                returnValue += "系统注册表不能写入！\n";
+                message += "系统注册表不能写入！\n";
 
             }
             if ((result & 128) != 0)
             {
-                returnValue += "清先为 .Net Framework version 2.0 安装SP2补丁包，并重新安装模拟器！\n";
+                message += "清先为 .Net Framework version 2.0 安装SP2补丁包，并重新安装模拟器！\n";
             }
             // int.MinValue is the sign bit, so this flag is set whenever the value is negative
             // other than -1.
             if ((result & int.MinValue) != 0)
             {
-                returnValue += "安装遇到其他异常！\n";
+                message += "安装遇到其他异常！\n";
             }
 
-            MessageBox.Show(returnValue, "错误", MessageBoxButtons.OK);
+            MessageBox.Show(message, "错误", MessageBoxButtons.OK);
 
             return false;
         }
